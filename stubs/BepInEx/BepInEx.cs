@@ -8,8 +8,6 @@ namespace BepInEx {
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin(string GUID, string Name, string Version) : Attribute {
         public string GUID { get; } = GUID;
-        public string Name { get; } = Name;
-        public string Version { get; } = Version;
     }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags) : Attribute {

@@ -16,9 +16,8 @@ namespace MonoMod.Cil {
     public class ILLabel {
         public Instruction Target;
     }
-    public class ILContext(MethodBase method, List<Instruction> instrs) {
+    public class ILContext(List<Instruction> instrs) {
         public delegate void Manipulator(ILContext il);
-        public MethodBase Method => method;
         public List<Instruction> Instrs => instrs;
         internal readonly List<ILLabel> labels = new();
     }
@@ -164,7 +163,7 @@ namespace MonoMod.RuntimeDetour {
                     var operand => operand
                 };
             }
-            manipulators[original](new ILContext(original, instrs));
+            manipulators[original](new ILContext(instrs));
 
             var newLabels = new Dictionary<Instruction, Label>();
             Label LabelOf(Instruction target) => newLabels.TryGetValue(target, out var label) ? label : newLabels[target] = generator.DefineLabel();

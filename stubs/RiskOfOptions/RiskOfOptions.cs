@@ -49,7 +49,7 @@ namespace RiskOfOptions {
             public int min, max;
         }
         public class InputFieldConfig : BaseOptionConfig {
-            public enum SubmitEnum { OnSubmit = 1, OnExit = 2, OnExitOrSubmit = 3 }
+            public enum SubmitEnum { OnExitOrSubmit = 3 }
             public SubmitEnum submitOn;
             public TMP_InputField.LineType lineType;
         }

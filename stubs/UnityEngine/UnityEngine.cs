@@ -7,10 +7,9 @@ namespace UnityEngine {
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.MemberwiseClone();
         public static void DontDestroyOnLoad(Object target) { }
     }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
     public class Component : Object {
         public GameObject gameObject;
-        public Transform transform => gameObject.transform;
     }
     public class Transform : Component { }
     public class Behaviour : Component { }
@@ -57,8 +56,7 @@ namespace UnityEngine {
     }
     public class Sprite : Object {
         public Texture2D texture;
-        public Rect rect;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
     public record struct Rect(float x, float y, float width, float height);
     public record struct Vector2(float x, float y);
@@ -111,6 +109,6 @@ namespace UnityEngine.Networking {
 }
 namespace TMPro {
     public class TMP_InputField {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
     }
 }
