@@ -167,6 +167,11 @@ public class PluginTests {
 
     [Fact]
     public void FailedPatches_AreLoggedAndLeaveTheMethodAsItWas() {
+        HookManager.Hook(typeof(PluginTests), nameof(Add), (ILContext.Manipulator)(il => throw new InvalidOperationException("broken manipulator")));
+        Assert.Contains("Failed to hook PluginTests.Add", log.ToString());
+        Assert.Contains("broken manipulator", log.ToString());
+        Assert.Equal(3, Add(1, 2));
+
         var manipulator = typeof(UncapAttackSpeed.Commando).GetMethod("IL_FirePistol2_FixedUpdate_ExtraAttacks", BindingFlags.NonPublic | BindingFlags.Static).CreateDelegate<ILContext.Manipulator>();
         HookManager.Hook(typeof(PluginTests), nameof(Add), manipulator);
         Assert.Contains("IL_FirePistol2_FixedUpdate_ExtraAttacks: Failed to find commando state transition", log.ToString());
@@ -174,9 +179,6 @@ public class PluginTests {
 
         HookManager.Hook(typeof(PluginTests), "Missing", manipulator);
         Assert.Contains("Failed to find PluginTests.Missing", log.ToString());
-        HookManager.Hook(typeof(PluginTests), nameof(Add), (ILContext.Manipulator)(il => throw new InvalidOperationException("broken manipulator")));
-        Assert.Contains("Failed to hook PluginTests.Add", log.ToString());
-        Assert.Equal(3, Add(1, 2));
     }
 
     [Fact]
