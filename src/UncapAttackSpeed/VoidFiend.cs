@@ -8,16 +8,16 @@ namespace UncapAttackSpeed
 {
     internal static class VoidFiend
     {
-        internal const float baseDuration = 7.5f;
+        internal const float tickRate = 7.5f;
 
         internal static void DoSetup()
         {
             HookManager.Hook(typeof(FireCorruptHandBeam), nameof(FireCorruptHandBeam.FixedUpdate), IL_FireCorruptHandBeam_FixedUpdate_ExtraAttacks);
-            HookManager.Hook(typeof(FireCorruptHandBeam), nameof(FireCorruptHandBeam.FireBullet), (Delegate)new Action<Action<FireCorruptHandBeam>, FireCorruptHandBeam>(On_FireCorruptHandBeam_FireBullet_RemoveEffects));
+            HookManager.Hook(typeof(FireCorruptHandBeam), nameof(FireCorruptHandBeam.FireBullet), new Action<Action<FireCorruptHandBeam>, FireCorruptHandBeam>(On_FireCorruptHandBeam_FireBullet_RemoveEffects));
 
             Utilities.DoAddressable<RoR2.EntityStateConfiguration>("RoR2/DLC1/VoidSurvivor/EntityStates.VoidSurvivor.Weapon.FireCorruptHandBeam.asset", (a) =>
             {
-                Utilities.ModifyStateConfig(a, nameof(FireCorruptHandBeam.tickRate), baseDuration);
+                Utilities.ModifyStateConfig(a, nameof(FireCorruptHandBeam.tickRate), tickRate);
             }, false);
         }
 
@@ -31,7 +31,7 @@ namespace UncapAttackSpeed
                 ))
             {
                 // Marks the countdown check as the loop target for the branch emitted below.
-                var cursor = c.MarkLabel();
+                var countdownCheck = c.MarkLabel();
 
                 if (c.TryGotoNext((a) => a.MatchStfld<FireCorruptHandBeam>(nameof(FireCorruptHandBeam.fireCountdown))))
                 {
@@ -47,7 +47,7 @@ namespace UncapAttackSpeed
                         // Branching back to the countdown check after each shot repeats the check.
                         // This fires another shot in the same tick while fireCountdown is still at
                         // or below zero, so shots that would otherwise be dropped are fired.
-                        c.Emit(OpCodes.Br, cursor);
+                        c.Emit(OpCodes.Br, countdownCheck);
                         return;
                     }
                 }
