@@ -26,7 +26,7 @@ namespace UncapAttackSpeed
         static bool interrupt = false;
         internal static void DoSetup()
         {
-            HookManager.Hook(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow),"FixedUpdate",new ILContext.Manipulator(IL_FireSeekingArrow_FixedUpdate_Stuff));
+            HookManager.Hook(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow),"FixedUpdate",new ILContext.Manipulator(IL_FireSeekingArrow_FixedUpdate_FireEarlyAndChain));
             HookManager.Hook(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow),"GetMinimumInterruptPriority",new Func<Func<EntityStates.Huntress.HuntressWeapon.FireSeekingArrow, InterruptPriority>, EntityStates.Huntress.HuntressWeapon.FireSeekingArrow, InterruptPriority>(On_FireSeekingArrow_Priority_AfterDuration));
             HookManager.Hook(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow),"OnExit",new Action<Action<EntityStates.Huntress.HuntressWeapon.FireSeekingArrow>,EntityStates.Huntress.HuntressWeapon.FireSeekingArrow>(On_FireSeekingArrow_OnExit_Excess));
             // Extra arrows get no orb effect, so only ordinary arrows show their visual.
@@ -35,7 +35,7 @@ namespace UncapAttackSpeed
             Utilities.DoAddressable<EntityStateConfiguration>("RoR2/Base/Huntress/EntityStates.Huntress.HuntressWeapon.FireSeekingArrow.asset",(a)=>Utilities.ModifyStateConfig(a,"baseDuration",sbaseDuration));
             Utilities.DoAddressable<EntityStateConfiguration>("RoR2/Base/Huntress/EntityStates.Huntress.HuntressWeapon.FireFlurrySeekingArrow.asset",(a)=>Utilities.ModifyStateConfig(a,"baseDuration",fbaseDuration));
         }
-        static void IL_FireSeekingArrow_FixedUpdate_Stuff(ILContext context)
+        static void IL_FireSeekingArrow_FixedUpdate_FireEarlyAndChain(ILContext context)
         {
             var c = new ILCursor(context);
 
@@ -44,21 +44,21 @@ namespace UncapAttackSpeed
             // check.
             if (c.TryGotoNext(x => x.MatchLdarg(0), x => x.MatchLdfld(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow), nameof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow.animator))))
             {
-                if (c.TryFindNext(out var interest, x => x.MatchCall(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow), nameof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow.FireOrbArrow))))
+                if (c.TryFindNext(out var fireCalls, x => x.MatchCall(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow), nameof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow.FireOrbArrow))))
                 {
                     c.Emit(OpCodes.Ldarg_0);
                     // Fires once fixedAge reaches half the duration; when true, execution jumps to
                     // the FireOrbArrow call.
                     c.EmitDelegate<Func<EntityStates.Huntress.HuntressWeapon.FireSeekingArrow,bool>>(self=>self.fixedAge>=self.duration/2);
-                    var duration = interest[0];
-                    if (duration.TryGotoPrev(x => x.MatchLdarg(0)))
+                    var fireCall = fireCalls[0];
+                    if (fireCall.TryGotoPrev(x => x.MatchLdarg(0)))
                     {
-                        c.Emit(OpCodes.Brtrue, duration.MarkLabel());
-                        if (duration.TryGotoNext(MoveType.After, x => x.MatchCall(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow), nameof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow.FireOrbArrow))))
+                        c.Emit(OpCodes.Brtrue, fireCall.MarkLabel());
+                        if (fireCall.TryGotoNext(MoveType.After, x => x.MatchCall(typeof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow), nameof(EntityStates.Huntress.HuntressWeapon.FireSeekingArrow.FireOrbArrow))))
                         {
                             // Skips the original block after the injected path so the arrow is not
                             // fired twice.
-                            c.Emit(OpCodes.Br, duration.MarkLabel());
+                            c.Emit(OpCodes.Br, fireCall.MarkLabel());
                             found = true;
                         }
                     }
