@@ -112,8 +112,8 @@ namespace UncapAttackSpeed
             {
                 // Recoil force is halved on the ground and scaled by mass, applied only by the
                 // authority against the aim direction.
-                float num = NailgunFinalBurst.selfForce * (self.characterMotor.isGrounded ? 0.5f : 1f) * self.characterMotor.mass;
-                self.characterMotor.ApplyForce(aimRay.direction * -num, false, false);
+                float force = NailgunFinalBurst.selfForce * (self.characterMotor.isGrounded ? 0.5f : 1f) * self.characterMotor.mass;
+                self.characterMotor.ApplyForce(aimRay.direction * -force, false, false);
             }
             Util.PlaySound(BaseNailgunState.fireSoundString, self.gameObject);
             Util.PlaySound(BaseNailgunState.fireSoundString, self.gameObject);
