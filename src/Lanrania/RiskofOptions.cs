@@ -67,11 +67,11 @@ namespace Lanrania {
                     min = ((AcceptableValueRange<float>)entry.Description.AcceptableValues).MinValue,
                     max = ((AcceptableValueRange<float>)entry.Description.AcceptableValues).MaxValue,
                     FormatString = "{0:f2}",
-                    description = ((ConfigEntryBase)entry).DescWithDefault("{0:f2}")
+                    description = entry.DescWithDefault("{0:f2}")
                 })
                     : new Options.FloatFieldOption((ConfigEntry<float>)entry, new OptionConfigs.FloatFieldConfig() {
                         FormatString = "{0:f2}",
-                        description = ((ConfigEntryBase)entry).DescWithDefault("{0:f2}")
+                        description = entry.DescWithDefault("{0:f2}")
                     }) :
                 t == typeof(string) ? new Options.StringInputFieldOption((ConfigEntry<string>)entry, stringConfig) :
                 t == typeof(bool) ? new Options.CheckBoxOption((ConfigEntry<bool>)entry, boolConfig) :
@@ -87,7 +87,7 @@ namespace Lanrania {
             optionConfig.restartRequired = restartRequired;
             // Sliders and float fields already carry a description with a two-decimal default, so
             // only the other kinds get the plain default form.
-            if (optionConfig.description == "") optionConfig.description = ((ConfigEntryBase)entry).DescWithDefault();
+            if (optionConfig.description == "") optionConfig.description = entry.DescWithDefault();
             // Registration failures are logged and swallowed, so the caller goes on to its later
             // options.
             try {
@@ -104,7 +104,7 @@ namespace Lanrania {
                 max = max,
                 FormatString = format,
                 category = categoryName,
-                description = ((ConfigEntryBase)entry).DescWithDefault(format)
+                description = entry.DescWithDefault(format)
             }));
         }
 
@@ -115,7 +115,7 @@ namespace Lanrania {
                 min = min,
                 max = max,
                 category = categoryName,
-                description = ((ConfigEntryBase)entry).DescWithDefault("{0}")
+                description = entry.DescWithDefault("{0}")
             }));
         }
 
